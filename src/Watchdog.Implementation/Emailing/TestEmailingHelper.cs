@@ -26,7 +26,7 @@ namespace Watchdog.Implementation.Emailing
 
                 sender.SendEmail(message);
 
-                logger.Write(EventSeverity.Info, resourceProvider.GetString_Service_Watchdog_ItemSentSuccessfully(resourceProvider.GetString_Service_Watchdog_EmailSendingTestMessageBody()));
+                logger.Write(EventSeverity.Information, resourceProvider.GetString_Service_Watchdog_ItemSentSuccessfully(resourceProvider.GetString_Service_Watchdog_EmailSendingTestMessageBody()));
 
                 return true;
             }

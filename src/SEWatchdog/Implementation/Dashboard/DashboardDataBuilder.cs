@@ -9,7 +9,6 @@ using Enterprise.Configuration;
 using Enterprise.Configuration.Subsets.Updates;
 using Enterprise.Eka.Interfaces.Licensing;
 using Enterprise.Common.Licensing;
-using Enterprise.Configuration.Subsets.SoftwareInformation;
 using Enterprise.Configuration.Subsets.Licensing;
 using Enterprise.Common.Helpers;
 using Enterprise.Configuration.Subsets.Notifications;
@@ -21,7 +20,6 @@ using Common.ActiveDirectoryConfigurationStorage;
 using Configuration.SecurityForExchange;
 using Configuration.SecurityForExchange.Antivirus;
 using Configuration.SecurityForExchange.Diagnostics;
-using Configuration.SecurityForExchange.Antispam;
 using Configuration.SecurityForExchange.AttachmentFiltering;
 using Configuration.SecurityForExchange.DeploymentInformation;
 using Configuration.SecurityForExchange.Updates;
@@ -41,7 +39,7 @@ namespace Watchdog.Implementation.Dashboard
         public DashboardData BuildFullData()
         {
             var deploymentDetails = GetDeploymentDetails();
-            bool sqlServerFunctional = deploymentDetails.SqlServer.State == ProductComponentState.Enabled;
+            bool sqlServerFunctional = deploymentDetails.SqlServer.State == ProductComponentState.SwitchedOn;
 
             return new DashboardData(
                 deploymentDetails,
@@ -167,8 +165,8 @@ namespace Watchdog.Implementation.Dashboard
         private static ProductComponentStateWithDescription GetSqlServerState( IKseDiagnosticsSubset kseDiagnosticsSubset )
         {
             ProductComponentState state = ( kseDiagnosticsSubset.SqlServer.IsModuleWorkingCorrectly
-                                                ? ProductComponentState.Enabled
-                                                : ProductComponentState.VerdictInstallationError );
+                                                ? ProductComponentState.SwitchedOn
+                                                : ProductComponentState.FailedBecauseOfError );
 
             string errorMessage = kseDiagnosticsSubset.SqlServer.ErrorMessage;
 
@@ -179,7 +177,7 @@ namespace Watchdog.Implementation.Dashboard
         {
             if ( !featureInstallable )
             {
-                return ProductComponentState.NotApplicable;
+                return ProductComponentState.NotSupported;
             }
             if ( !_environment.DeploymentInformation.IsComponentInstalled( featureId ) )
             {
@@ -187,14 +185,14 @@ namespace Watchdog.Implementation.Dashboard
             }
             if ( !featureIsTurnedOn )
             {
-                return ProductComponentState.TurnedOff;
+                return ProductComponentState.SwitchedOff;
             }
             if ( !isWorkingWithoutErrors || !licensingStatusInfo.IsFunctional )
             {
-                return ProductComponentState.VerdictInstallationError;
+                return ProductComponentState.FailedBecauseOfError;
             }
 
-            return ProductComponentState.Enabled;
+            return ProductComponentState.SwitchedOn;
         }
 
         private LicensingDetails GetLicensingDetails( LicensingStatusInfo2 licensingStatus )

@@ -62,22 +62,26 @@ namespace Watchdog.Implementation.Dashboard
                 1009, "AntispamScanner",
                 newModuleState => _resourceProvider.GetString_ModuleDiagnostics_AntispamModuleState(GetLocalizedModuleState(newModuleState)),
                 _kscEventsNotifier.KscEventSettingsFactory.CreateAntispamSwitchedOffEventSettings,
-                _kscEventsNotifier.KscEventSettingsFactory.CreateAntispamSwitchedOnEventSettings);
+                _kscEventsNotifier.KscEventSettingsFactory.CreateAntispamSwitchedOnEventSettings,
+                _kscEventsNotifier.NotifyEvent, LogComponentError);
             LogIfModuleStateChanged(_dashboardBriefData.DeploymentDetails.AttachmentFiltering,
                 dashboardBriefData.DeploymentDetails.AttachmentFiltering, 1009, "AttachmentFiltering",
                 newModuleState => _resourceProvider.GetString_ModuleDiagnostics_AttachmentFilteringModuleState(GetLocalizedModuleState(newModuleState)),
                 _kscEventsNotifier.KscEventSettingsFactory.CreateAttachmentFilteringSwitchedOffEventSettings,
-                _kscEventsNotifier.KscEventSettingsFactory.CreateAttachmentFilteringSwitchedOnEventSettings);
+                _kscEventsNotifier.KscEventSettingsFactory.CreateAttachmentFilteringSwitchedOnEventSettings,
+                _kscEventsNotifier.NotifyEvent, LogComponentError);
             LogIfModuleStateChanged(_dashboardBriefData.DeploymentDetails.MailboxAntivirus, dashboardBriefData.DeploymentDetails.MailboxAntivirus,
                 1009, "AntivirusMailboxAgent",
                 (newModuleState => _resourceProvider.GetString_ModuleDiagnostics_MailboxAntivirusModuleState(GetLocalizedModuleState(newModuleState))),
                 _kscEventsNotifier.KscEventSettingsFactory.CreateAntivirusForMailboxSwitchedOffEventSettings,
-                _kscEventsNotifier.KscEventSettingsFactory.CreateAntivirusForMailboxSwitchedOnEventSettings);
+                _kscEventsNotifier.KscEventSettingsFactory.CreateAntivirusForMailboxSwitchedOnEventSettings,
+                _kscEventsNotifier.NotifyEvent, LogComponentError);
             LogIfModuleStateChanged(_dashboardBriefData.DeploymentDetails.TransportAntivirus, dashboardBriefData.DeploymentDetails.TransportAntivirus,
                 1009, "AntivirusTransportAgent",
                 (newModuleState => _resourceProvider.GetString_ModuleDiagnostics_TransportAntivirusModuleState(GetLocalizedModuleState(newModuleState))),
                 _kscEventsNotifier.KscEventSettingsFactory.CreateAntivirusForTransportSwitchedOffEventSettings,
-                _kscEventsNotifier.KscEventSettingsFactory.CreateAntivirusForTransportSwitchedOnEventSettings);
+                _kscEventsNotifier.KscEventSettingsFactory.CreateAntivirusForTransportSwitchedOnEventSettings,
+                _kscEventsNotifier.NotifyEvent, LogComponentError);
 
            var createSqlErrorEventSettings = _kscEventsNotifier.KscEventSettingsFactory.CreateSqlErrorEventSettings;
            var createSqlAccessRestoredEventSettings = _kscEventsNotifier.KscEventSettingsFactory.CreateSqlAccessRestoredEventSettings;
@@ -134,6 +138,7 @@ namespace Watchdog.Implementation.Dashboard
             {
                 case ProductComponentState.WorksOk:
                 case ProductComponentState.NotSupported:
+                case ProductComponentState.NotInstalled:
                     return;
                 case ProductComponentState.SwitchedOff:
                     _eventLog.Write(moduleStateMessage, EventSeverity.Warning, componentName, eventId);
