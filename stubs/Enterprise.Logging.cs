@@ -3,7 +3,6 @@
 // Stands in for the Windows event log: its records are appended to <install>/Logs/EventLog.log.
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;

@@ -10,7 +10,6 @@ using System.Security.Principal;
 using ClusterAwareness.Interfaces;
 using Common.ActiveDirectory.ChangeTracking;
 using Common.ActiveDirectoryConfigurationStorage;
-using Common.Configuration;
 using Enterprise.Common;
 using Enterprise.Common.ActiveDirectory;
 using Enterprise.Ksc.Integration.Interfaces;
