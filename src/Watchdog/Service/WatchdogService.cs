@@ -85,11 +85,13 @@ namespace Watchdog.Implementation.Service
             var exchangeServer = new StandaloneExchangeServer();
             var activeDirectory = new NoActiveDirectory();
             var licensing = new RefusingLicensingService();
+            var productVersion = GetType().Assembly.GetName().Version;
+            var crashRecords = new CrashRecordFiles(logsFolder);
             _configuration.AddPrototypeStorage(new MailboxClusteringModeSubsetProvider(subsetTypeManager, exchangeServer));
 
             var componentIds = new[] { "Watchdog", "Emailing", "Dashboard", "Configuration", "Scheduling" };
             _logHeader = new LogHeader(componentIds, licensing, exchangeServer, licensing, activeDirectory,
-                new CommonLogHeader(resourceProvider.GetString("Installer_ServiceName"), GetType().Assembly.GetName().Version));
+                new CommonLogHeader(resourceProvider.GetString("Installer_ServiceName"), productVersion));
             licensing.Start();
             var console = new ConsoleTraceListener();
             var logFile = new FileTraceListener(Path.Combine(logsFolder, "Watchdog.log"), _logHeader.ToString);
@@ -112,7 +114,7 @@ namespace Watchdog.Implementation.Service
             var schedulingLogger = new ComponentLogger<ExecutionState>("Scheduling", traceListeners);
 
             _crashDumpFilter = new ConfigurableCrashDumpCreatingUnhandledExceptionFilter(new CrashDumpFileCreator(), _configuration, watchdogLogger,
-                resourceProvider, installFolder, new CrashRecordFiles(logsFolder), new CrashRecordFiles(logsFolder));
+                resourceProvider, installFolder, crashRecords, crashRecords);
             _crashDumpFilter.LoggerFolderSettings = _configuration.Load<ILoggerFolderSettingsSubset>();
             _lifeCycleLogger = new WatchdogLifeCycleLogger(watchdogLogger, resourceProvider);
 
@@ -121,7 +123,7 @@ namespace Watchdog.Implementation.Service
 
             var statistics = new EmptyStatisticsDatabase();
             _dashboardEnvironment = new DashboardDataBuilderEnvironment(exchangeServer, licensing, statistics, statistics, statistics, statistics,
-                timeProvider, _configuration, GetType().Assembly.GetName().Version, activeDirectory, activeDirectory, false,
+                timeProvider, _configuration, productVersion, activeDirectory, activeDirectory, false,
                 new BasesExpirationChecker(AntispamBasesExpirationLimit, timeProvider), new BasesExpirationChecker(AntivirusBasesExpirationLimit, timeProvider));
             var dashboardDataBuilder = new DashboardDataBuilder(_dashboardEnvironment);
 
