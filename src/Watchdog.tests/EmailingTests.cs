@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Common.Emailing;
 using Configuration.SecurityForExchange;
 using Configuration.SecurityForExchange.Notifications;
@@ -39,8 +41,11 @@ namespace Watchdog.Tests
             Assert.Contains("Warning Emailing: " + notSent, File.ReadAllText(Path.Combine(_folder, "Logs", "Watchdog.log")));
             var mail = File.ReadAllText(Mails().Single());
             Assert.Equal("a@example.com, b@example.com", Header(mail, "To"));
-            foreach (var name in new[] { "Message-ID", "X-KSE-ServerId", "X-KSE-Time", "X-KSE-Signature" })
-                Assert.NotEmpty(Header(mail, name));
+            Assert.NotEmpty(Header(mail, "Message-ID"));
+            Assert.Equal(Environment.MachineName, Header(mail, "X-KSE-ServerId"));
+            var signed = string.Join("\n", "sender@example.com", "a@example.com;b@example.com", Header(mail, "Subject"), Header(mail, "X-KSE-Time"));
+            var key = File.ReadAllBytes(Path.Combine(_folder, "Configuration", "SignatureKey"));
+            Assert.Equal(Convert.ToBase64String(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(signed))), Header(mail, "X-KSE-Signature"));
         }
 
         [Fact]

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
+using System.Security.Cryptography;
 using BusinessRules.Scanning;
 using Common.Configuration;
 using Common.Configuration.SubsetsInformation;
@@ -102,7 +102,7 @@ namespace Watchdog.Implementation.Service
                 new ExchangeMailSenderFacadeWrapper(emailingLogger, resourceProvider, factory, () => new ExchangeWebServicesEmailSender(factory, mailFolder));
             _exchangeMailSender = CreateExchangeMailSender(new EwsMessageBuilderFactory());
             var signingEmailSender = new SigningEmailSenderWrapper(_exchangeMailSender,
-                new SignatureHeadersGenerator(serverIdentifier, Encoding.UTF8.GetBytes(serverIdentifier), timeProvider),
+                new SignatureHeadersGenerator(serverIdentifier, LoadSignatureKey(Path.Combine(installFolder, "Configuration", "SignatureKey")), timeProvider),
                 new NotificationsSenderAddressProvider(_configuration));
             var emailQueue = new LimitedQueue<Job>(EmailQueueCapacity);
             new EmailingQueueOverflownEventLogger(emailingLogger, resourceProvider, emailQueue);
@@ -174,6 +174,17 @@ namespace Watchdog.Implementation.Service
             _lifeCycleLogger.OnServiceStopped();
             _emailTraceListener.Dispose();
             _crashDumpFilter.Dispose();
+        }
+
+        // The key that signs notification mail: random, made once for the installation and kept with its settings.
+        private static byte[] LoadSignatureKey(string path)
+        {
+            if (!File.Exists(path))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(32));
+            }
+            return File.ReadAllBytes(path);
         }
 
         // Hands each part the subsets it takes, as the configuration holds them now.
