@@ -7,17 +7,17 @@ using Enterprise.Configuration.Storage;
 
 namespace Watchdog.Implementation.Configuration
 {
-    // 任務: Represents the default values provider of the IMailboxClusteringModeSubset subset.
+    // Represents the default values provider of the IMailboxClusteringModeSubset subset.
     public sealed class MailboxClusteringModeSubsetProvider : ReadonlyPrototypeBasedSubsetStorage<IMailboxClusteringModeSubset>
     {
-        // 任務: Initializes the subset provider.
+        // Initializes the subset provider.
         public MailboxClusteringModeSubsetProvider(ISubsetTypeManager subsetTypeManager, IExchangeServerEnvironment serverEnvironment)
         {
             _subsetTypeManager = subsetTypeManager;
             _serverEnvironment = serverEnvironment;
         }
 
-        // 任務: Gets a subset with the default values.
+        // Gets a subset with the default values.
         public override IMailboxClusteringModeSubset GetPrototype()
         {
             var result = Guard.GetNotNull(_subsetTypeManager.CreateObject<IMailboxClusteringModeSubset>(),

@@ -47,12 +47,12 @@ namespace Watchdog.Implementation.Configuration
     //  4. Settings are copied and used from the application folder.
     //  5. Settings are used from the application folder.
 
-    // 任務: Represents the component, which synchronizes profile and profileless storages.
+    // Represents the component, which synchronizes profile and profileless storages.
     // Thread safety: Class is thread safe.
     // Exceptions: The class never throws exceptions.
     public sealed class ProfileSettingsPullingSynchronizer : IDisposable
     {
-        // 任務: Creates an object.
+        // Creates an object.
         // Preconditions: N/A.
         // Postconditions: Object is constructed.
 
@@ -87,7 +87,7 @@ namespace Watchdog.Implementation.Configuration
         // param productInstallationList: Used to check whether the user executes the task on a stand-alone server.
         public IServerProductInstallationList3 ProductInstallationList { get; set; }
 
-        // 任務: Releases all used resources.
+        // Releases all used resources.
         public void Dispose()
         {
             _periodicConfigurationPuller.Cancel();
@@ -96,7 +96,7 @@ namespace Watchdog.Implementation.Configuration
 
         #region Static members
 
-        // 任務: From the given subsets collection, returns subset types, which should be synchronized.
+        // From the given subsets collection, returns subset types, which should be synchronized.
 
         // param subsetsInformationCollection: Collection of the subsets descriptions, which is provided by the service, which implements the 
         // "SubsetDescriptionService" interface.
@@ -107,7 +107,7 @@ namespace Watchdog.Implementation.Configuration
 
         #endregion
 
-        // 任務: Copies subsets from profile storage to a deployment.
+        // Copies subsets from profile storage to a deployment.
 
         // post[subsetExistAsserted]: All subsets from the profile are copied to the deployment.
         // post[timeoutTimeChanged]: All subsets from the
@@ -142,7 +142,7 @@ namespace Watchdog.Implementation.Configuration
             return isThisDagServerFirstInOrder;
         }
 
-        // 任務: Pulls settings from the active directory (from the ones stored by SFEStore in AD) and saves them in the local file to be used by the 
+        // Pulls settings from the active directory (from the ones stored by SFEStore in AD) and saves them in the local file to be used by the 
         // service.
         private void PullConfigurationFromProfile()
         {
@@ -178,10 +178,10 @@ namespace Watchdog.Implementation.Configuration
         #endregion
     }
 
-    // 任務: Enumerates component's events.
+    // Enumerates component's events.
     public enum ProfileSettingsPullingSynchronizerEvents
     {
-        // 任務: The profile configuration was synchronized.
+        // The profile configuration was synchronized.
         [EventSeverity(Enterprise.Common.Logging.EventSeverity.Trace)]
         ProfileConfigurationWasSynchronized = 0
     }

@@ -9,7 +9,7 @@ using Kse.Ksc.Integration.Interfaces;
 
 namespace Watchdog.Implementation.Dashboard
 {
-    // 任務: Daemon which periodically checks all products state.
+    // Daemon which periodically checks all products state.
     // Exceptions: No exceptions are thrown by constructor.
     // Thread-safety: Is thread safe.
     public sealed class ModulesStateMonitoringDaemon : Daemon
@@ -30,7 +30,7 @@ namespace Watchdog.Implementation.Dashboard
         #endregion
 
 
-        // 任務: Initializes an instance of the class.
+        // Initializes an instance of the class.
         // Exceptions: Doesn't throw any exceptions.
         public ModulesStateMonitoringDaemon(DashboardDataBuilder dashboardDateBuilder, IEventLogLogger eventLogLogger,
             IKseProductSpecificKscEventsNotifier kscEventsNotifier, IResourceProvider resourceProvider, IDelayedJobExecuter delayedJobExecuter,

@@ -12,12 +12,12 @@ using EfsHostAndDomainEnvironment = Enterprise.Common.HostAndDomainEnvironment;
 
 namespace Watchdog.Implementation.Configuration
 {
-    // 任務: Represents the background job which periodically refreshes the server's product installation subset.
+    // Represents the background job which periodically refreshes the server's product installation subset.
     public sealed class ServerProductInstallationSubsetRefresher : IDisposable
     {
         #region Construction and destruction
 
-        // 任務: Constructor.
+        // Constructor.
 
         // param serverIdentifier: The server's identifier that is used to store server-related data in the server's product installation subset.
         public ServerProductInstallationSubsetRefresher(IExchangeClusterStatusProvider exchangeClusterStatusProvider,
@@ -32,7 +32,7 @@ namespace Watchdog.Implementation.Configuration
             _periodicJob = jobExecuter.StartPeriodicJobNow(refreshingPeriod, RefreshServerProductInstallationSubset);
         }
 
-        // 任務: Releases all used resources.
+        // Releases all used resources.
         public void Dispose()
         {
             _periodicJob.Cancel();
