@@ -20,7 +20,7 @@ using State = Common.Dashboard.ProductComponentState;
 
 namespace Watchdog.Tests
 {
-    public class DashboardTests : IComponentStatisticsFetcher, IReactiveEventPublisher<DashboardDateProviderEvents>
+    public class DashboardTests : IComponentStatisticsFetcher, IReactiveEventPublisher<DashboardDataProviderEvents>
     {
         private const string SqlFails = "<SqlServer><ErrorMessage>Timeout</ErrorMessage></SqlServer>";
         private const string SqlWorks = "<SqlServer><IsModuleWorkingCorrectly>true</IsModuleWorkingCorrectly></SqlServer>";
@@ -124,7 +124,7 @@ namespace Watchdog.Tests
             return new EmptyStatisticsDatabase().GetDailyStatistics(days);
         }
 
-        void IReactiveEventPublisher<DashboardDateProviderEvents>.Publish(DashboardDateProviderEvents eventType, object data) => _published.Add(data);
+        void IReactiveEventPublisher<DashboardDataProviderEvents>.Publish(DashboardDataProviderEvents eventType, object data) => _published.Add(data);
 
         private DashboardDataBuilder CreateBuilder()
         {
@@ -138,7 +138,7 @@ namespace Watchdog.Tests
             return new DashboardDataBuilder(_environment);
         }
 
-        private IComponentLogger Logger => new ComponentLogger<DashboardDateProviderEvents>("Dashboard", _log);
+        private IComponentLogger Logger => new ComponentLogger<DashboardDataProviderEvents>("Dashboard", _log);
 
         private DashboardDataProviderDaemon CreateProvider() =>
             new DashboardDataProviderDaemon(_jobs, CreateBuilder(), this, TestKit.Configuration(_folder), TimeSpan.Zero, Logger);

@@ -110,7 +110,7 @@ namespace Watchdog.Implementation.Service
 
             var traceListeners = new ITraceListener[] { console, logFile, new SeverityFilteringTraceListener(EventSeverity.Error, _emailTraceListener) };
             var watchdogLogger = new ComponentLogger<WatchdogLifeCycleLoggerEvents>("Watchdog", traceListeners);
-            var dashboardLogger = new ComponentLogger<DashboardDateProviderEvents>("Dashboard", traceListeners);
+            var dashboardLogger = new ComponentLogger<DashboardDataProviderEvents>("Dashboard", traceListeners);
             var schedulingLogger = new ComponentLogger<ExecutionState>("Scheduling", traceListeners);
 
             _crashDumpFilter = new ConfigurableCrashDumpCreatingUnhandledExceptionFilter(new CrashDumpFileCreator(), _configuration, watchdogLogger,
@@ -138,7 +138,7 @@ namespace Watchdog.Implementation.Service
             ApplyConfiguration();
 
             var dashboardDataProvider = new DashboardDataProviderDaemon(jobExecuter, dashboardDataBuilder,
-                new LoggingReactiveEventPublisher<DashboardDateProviderEvents>(dashboardLogger), _configuration, DashboardPollPeriod, dashboardLogger);
+                new LoggingReactiveEventPublisher<DashboardDataProviderEvents>(dashboardLogger), _configuration, DashboardPollPeriod, dashboardLogger);
             DashboardDataProvider = dashboardDataProvider;
             var profileFolder = new ServerProfileFolder(Path.Combine(installFolder, "Profile"));
             _runningParts.AddRange(new IDisposable[]

@@ -17,7 +17,7 @@ namespace Watchdog.Implementation.Dashboard
         public DashboardDataProviderDaemon(
             IDelayedJobExecuter delayedJobExecuter,
             DashboardDataBuilder dashboardDataBuilder,
-            IReactiveEventPublisher< DashboardDateProviderEvents > reactiveEventPublisher,
+            IReactiveEventPublisher< DashboardDataProviderEvents > reactiveEventPublisher,
             IConfigurationManager configurationManager,
             TimeSpan pollPeriod,
             IComponentLogger logger ) : base( delayedJobExecuter, logger )
@@ -69,11 +69,11 @@ namespace Watchdog.Implementation.Dashboard
 
             _dashboardBriefData = _dashboardDataBuilder.BuildBriefData();
 
-            _reactiveEventPublisher.Publish( DashboardDateProviderEvents.BriefDataCalculated, _dashboardBriefData );
+            _reactiveEventPublisher.Publish( DashboardDataProviderEvents.BriefDataCalculated, _dashboardBriefData );
         }
 
         private readonly DashboardDataBuilder _dashboardDataBuilder;
-        private readonly IReactiveEventPublisher< DashboardDateProviderEvents > _reactiveEventPublisher;
+        private readonly IReactiveEventPublisher< DashboardDataProviderEvents > _reactiveEventPublisher;
         private readonly IConfigurationManager _configurationManager;
         private bool _isDisabled;
         private DashboardBriefData _dashboardBriefData = new DashboardBriefData();

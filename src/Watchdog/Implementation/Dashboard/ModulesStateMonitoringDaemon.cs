@@ -16,7 +16,7 @@ namespace Watchdog.Implementation.Dashboard
     {
         #region Dependencies
 
-        private readonly DashboardDataBuilder _dashboardDateBuilder;
+        private readonly DashboardDataBuilder _dashboardDataBuilder;
         private readonly IEventLogLogger _eventLog;
         private readonly IKseProductSpecificKscEventsNotifier _kscEventsNotifier;
         private readonly IResourceProvider _resourceProvider; 
@@ -32,11 +32,11 @@ namespace Watchdog.Implementation.Dashboard
 
         // Initializes an instance of the class.
         // Exceptions: Doesn't throw any exceptions.
-        public ModulesStateMonitoringDaemon(DashboardDataBuilder dashboardDateBuilder, IEventLogLogger eventLogLogger,
+        public ModulesStateMonitoringDaemon(DashboardDataBuilder dashboardDataBuilder, IEventLogLogger eventLogLogger,
             IKseProductSpecificKscEventsNotifier kscEventsNotifier, IResourceProvider resourceProvider, IDelayedJobExecuter delayedJobExecuter,
             IComponentLogger logger) : base(delayedJobExecuter, logger)
         {
-            _dashboardDateBuilder = dashboardDateBuilder;
+            _dashboardDataBuilder = dashboardDataBuilder;
             _eventLog = eventLogLogger;
             _kscEventsNotifier = kscEventsNotifier;
             _resourceProvider = resourceProvider;
@@ -57,7 +57,7 @@ namespace Watchdog.Implementation.Dashboard
         protected override void Poll()
         {
             if (!IsEnabled) return;
-            var dashboardBriefData = _dashboardDateBuilder.BuildBriefData();
+            var dashboardBriefData = _dashboardDataBuilder.BuildBriefData();
             LogIfModuleStateChanged(_dashboardBriefData.DeploymentDetails.Antispam, dashboardBriefData.DeploymentDetails.Antispam,
                 1009, "AntispamScanner",
                 newModuleState => _resourceProvider.GetString_ModuleDiagnostics_AntispamModuleState(GetLocalizedModuleState(newModuleState)),

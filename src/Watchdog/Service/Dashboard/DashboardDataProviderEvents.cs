@@ -1,7 +1,7 @@
 namespace Watchdog.Implementation.Dashboard
 {
     // Represents the system events associated with the data provider.
-    public enum DashboardDateProviderEvents
+    public enum DashboardDataProviderEvents
     {
         // The dashboard brief data is calculated from the product diagnostics information.
         BriefDataCalculated = 0
