@@ -1,7 +1,6 @@
 using System;
 using Configuration.SecurityForExchange.Updates;
 using Enterprise.Common;
-using Enterprise.Configuration.Subsets.Updates;
 using Updater.BusinessRules.SecurityForExchange;
 
 namespace Watchdog.Implementation.Scheduling
@@ -16,7 +15,7 @@ namespace Watchdog.Implementation.Scheduling
         public IAntispamUpdaterTaskSubset AntispamUpdaterTaskSubset
         {
             get { throw new NotSupportedException(); }
-            set { UpdaterSchedule = (IFrequentScheduleConfiguration)value; }
+            set { UpdaterSchedule = value; }
         }
     }
 }

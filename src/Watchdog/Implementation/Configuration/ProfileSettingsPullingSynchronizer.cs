@@ -116,9 +116,9 @@ namespace Watchdog.Implementation.Configuration
         private void PullConfigurationFromProfileIfNeeded()
         {
             var isProfileEnabled = _profileStatusProvider.GetServerProfileStatus().IsProfileEnabled;
-            var isSynchronizationNeededBecauseOfModifiedDates = _lastSyncronizationDateTime > _directoryChangeTracker.GetActiveDirectoryModificationDate();
+            var isSynchronizedSinceLastModification = _lastSyncronizationDateTime > _directoryChangeTracker.GetActiveDirectoryModificationDate();
 
-            if (isProfileEnabled && !isSynchronizationNeededBecauseOfModifiedDates && IsStandaloneOrDagSynchronizationServer())
+            if (isProfileEnabled && !isSynchronizedSinceLastModification && IsStandaloneOrDagSynchronizationServer())
             {
                 try
                 {
